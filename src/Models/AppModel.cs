@@ -828,6 +828,28 @@ public sealed partial class AppModel : INotifyPropertyChanged, IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Waits for the browser to come back to the checkout listener with the state sent along, or
+    /// for CancelCheckout. Returns the paid status with its account, the "expired" status, or null
+    /// while payment is still settling.
+    /// </summary>
+    private async Task<StripeCheckoutStatus?> WaitForCheckout(
+        BrowserSignIn browser, string state, string checkoutId, Task cancelled)
+    {
+        using var stop = new CancellationTokenSource();
+        var answer = browser.Receive("/checkout", stop.Token);
+        if (await Task.WhenAny(answer, cancelled) != answer)
+        {
+            stop.Cancel();
+            try { await answer; } catch (OperationCanceledException) { }
+            throw new OperationCanceledException();
+        }
+        if ((await answer).GetValueOrDefault("state") != state) throw new ServiceException("invalid_state");
+        var status = await api.Request<StripeCheckoutStatus>(HttpMethod.Get,
+            "v1/purchases/stripe/checkout/" + Uri.EscapeDataString(checkoutId), null, true);
+        return status.Status is "complete" or "expired" ? status : null;
+    }
+
     private void AwaitStripePayment()
     {
         awaitingPlan = true;

@@ -103,7 +103,7 @@ public sealed record DeviceList(Device[] Devices);
 /// </summary>
 public sealed record Location(string? Id, string? Name, string? CountryCode)
 {
-    public string? FlagPath => FlagCatalog.Asset(CountryCode);
+    public string? FlagPath => FlagCatalog.Asset(CountryCode, Name);
 }
 
 public sealed record SubscriptionLink(string Url, int RefreshSeconds);

@@ -1,7 +1,7 @@
 namespace Galvanor.Models;
 
 /// <summary>A failure the user should see, carrying the service's stable code.</summary>
-public sealed class ServiceException(string code) : Exception(Describe(code))
+public sealed class ServiceException(string code, string? message = null) : Exception(message ?? Describe(code))
 {
     /// <summary>
     /// Keeps the raw code even when the message falls back to the generic text. Callers should

@@ -30,5 +30,8 @@ public sealed record TrafficSelection
         HashCode.Combine(string.Join(',', Groups), string.Join(',', Sites), string.Join('/', Apps), string.Join('/', Programs));
 }
 
+/// <summary>Which traffic uses the VPN: everything (the default), everything except a selection, or only a selection.</summary>
+public enum TrafficMode { Everything, Except, Only }
+
 /// <summary>What reaches the switch: the universal mode, what its route needs, and the finer selection.</summary>
 public sealed record TrafficRequest(TrafficMode Mode, string[] Domains, string[] Sites, string[] Apps);

@@ -13,12 +13,12 @@ public sealed record TrafficSettings
     public TrafficSelection Except { get; init; } = new() { Groups = ["russia"] };
     // Used when Mode=Only. Default: social, video and AI tools use the VPN.
     public TrafficSelection Only { get; init; } = new() { Groups = ["social", "video", "ai"] };
-    public TrafficSelection? Active => Mode == TrafficMode.Off ? null : this[Mode];
+    public TrafficSelection? Active => Mode == TrafficMode.Everything ? null : this[Mode];
     public const int MaximumGroups = 100, MaximumSites = 200, MaximumApps = 100;
     public const string Unreadable = "Split tunneling settings couldn't be read. Open Settings › Split tunneling and reset them before connecting.";
 
     /// <summary>
-    /// Off maps to Except here, so use Active for the live selection.
+    /// Everything maps to Except here, so use Active for the live selection.
     /// </summary>
     public TrafficSelection this[TrafficMode mode] => mode == TrafficMode.Only ? Only : Except;
     public TrafficSettings With(TrafficMode mode, TrafficSelection selection) => mode switch {
@@ -105,7 +105,7 @@ public sealed record TrafficSettings
         var preset = customs.FirstOrDefault(p => p.Id == selectedId);
         // An unknown preset id gets Version 0 so that Validated rejects it. A missing
         // "russian-bypass" preset falls back to the defaults instead.
-        if (preset.Id is null) return selectedId == "russian-bypass" ? new() { Mode = enabled ? TrafficMode.Except : TrafficMode.Off } : new() { Version = 0 };
+        if (preset.Id is null) return selectedId == "russian-bypass" ? new() { Mode = enabled ? TrafficMode.Except : TrafficMode.Everything } : new() { Version = 0 };
         TrafficMode stored = preset.DefaultVpn ? TrafficMode.Except : TrafficMode.Only;
         // Only the list that differs from the default route becomes sites. A "full:" or "domain:"
         // prefix is stripped, entries that Normalize turns to null are dropped, and duplicates are
@@ -113,9 +113,9 @@ public sealed record TrafficSettings
         string[] sites = [.. (preset.DefaultVpn ? preset.Direct : preset.Proxy)
             .Select(entry => TrafficSite.Normalize(entry.StartsWith("full:", StringComparison.Ordinal) ? entry[5..] : entry.StartsWith("domain:", StringComparison.Ordinal) ? entry[7..] : entry))
             .OfType<string>().Distinct().Take(MaximumSites)];
-        // When disabled, the mode is Off but the migrated sites are still kept in the mode they
+        // When disabled, the mode is Everything but the migrated sites are still kept in the mode they
         // belong to.
-        return new TrafficSettings { Mode = enabled ? stored : TrafficMode.Off }
+        return new TrafficSettings { Mode = enabled ? stored : TrafficMode.Everything }
             .With(stored, new() { Sites = sites });
     }
 }

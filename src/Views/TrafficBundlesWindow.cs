@@ -67,12 +67,18 @@ public sealed class TrafficBundlesWindow : Window
         body.Children.Add(new ScrollViewer { Content = list, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, Padding = new Thickness(24, 0, 24, 24) });
         Content = body;
 
+        var shown = (model.TrafficCatalog, model.LoadingTrafficCatalog, model.TrafficCatalogError);
         void OnModelChanged(object? _, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            // A null property name means every property may have changed. Post runs the render on
-            // the UI thread, whichever thread raised the event.
-            if (e.PropertyName is null or "TrafficCatalog" or "LoadingTrafficCatalog" or "TrafficCatalogError")
+            // A null or empty property name means every property may have changed; it re-renders
+            // only when one of the three did. Post runs the render on the UI thread, whichever
+            // thread raised the event.
+            var now = (model.TrafficCatalog, model.LoadingTrafficCatalog, model.TrafficCatalogError);
+            if (e.PropertyName is null or "" or "TrafficCatalog" or "LoadingTrafficCatalog" or "TrafficCatalogError" && now != shown)
+            {
+                shown = now;
                 Dispatcher.UIThread.Post(RenderAll);
+            }
         }
         model.PropertyChanged += OnModelChanged;
         // Unsubscribe on close so the model no longer re-renders this window's controls.

@@ -4,6 +4,7 @@ using Avalonia.Media.Imaging;
 using Avalonia;
 using Avalonia.Platform;
 using Galvanor.Models;
+using Location = Galvanor.Models.Location;
 
 namespace Galvanor.Views;
 
