@@ -14,7 +14,7 @@ public static class Program
     /// <summary>The argument of the applications menu's "Restore internet" entry.</summary>
     public const string RestoreArgument = "--restore-internet";
 
-    public static bool First { get; private set; } = true;
+    public static bool First { get; internal set; } = true;
     public static bool RestoreInternet { get; private set; }
 
     /// <summary>Raised in the first copy, on a background thread, with whether restore was asked.</summary>
@@ -45,7 +45,7 @@ public static class Program
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace();
 
     /// <summary>True when this is the first copy; otherwise the running copy has been asked.</summary>
-    private static bool Claim(bool restore)
+    internal static bool Claim(bool restore)
     {
         var endpoint = new UnixDomainSocketEndPoint(SocketPath);
         try

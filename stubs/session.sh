@@ -47,7 +47,7 @@ export DBUS_SESSION_BUS_ADDRESS="unix:path=$run/session-bus"
 rm -f "$run/session-bus"
 dbus-daemon --session --fork --address="$DBUS_SESSION_BUS_ADDRESS" --print-pid=3 3>"$run/session-bus.pid"
 started+=("$(cat "$run/session-bus.pid")")
-keyring_env=$(printf '' | gnome-keyring-daemon --unlock --components=secrets)
+keyring_env=$(printf 'galvanor' | gnome-keyring-daemon --unlock --components=secrets)
 eval "$(printf '%s\n' "$keyring_env" | sed 's/^/export /')"
 keyring_pid=$(pgrep -n -f "gnome-keyring-daemon --unlock" || true)
 /usr/bin/python3 "$here/trayhost.py" serve >"$run/trayhost.log" 2>&1 &

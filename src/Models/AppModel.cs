@@ -1210,6 +1210,8 @@ public sealed partial class AppModel : INotifyPropertyChanged, IAsyncDisposable
         try
         {
             browser = new BrowserSignIn(false);
+            // The callback keeps its own reference: browser is cleared once the wait owns it.
+            var listener = browser;
             var (url, state, nonce, verifier) = await PrepareGoogleAuth(browser, CancellationToken.None);
             OpenInBrowser(url);
             StartBrowserWait(browser, url, "Finish signing in with Google in your browser.",
@@ -1219,7 +1221,7 @@ public sealed partial class AppModel : INotifyPropertyChanged, IAsyncDisposable
                     var code = ReadGoogleCode(answer, state);
                     await FinishBrowserAuth("google", false, async () =>
                     {
-                        var token = await browser.GoogleIdToken(config, code, verifier, cancellation);
+                        var token = await listener.GoogleIdToken(config, code, verifier, cancellation);
                         var session = await api.Request<Session>(HttpMethod.Post, "v1/auth/google",
                             new { id_token = token, nonce }, false, cancellation);
                         await Admit(session);
@@ -1295,6 +1297,7 @@ public sealed partial class AppModel : INotifyPropertyChanged, IAsyncDisposable
         try
         {
             browser = new BrowserSignIn(false);
+            var listener = browser;
             var (url, state, nonce, verifier) =
                 await PrepareGoogleAuth(browser, CancellationToken.None);
             OpenInBrowser(url);
@@ -1305,7 +1308,7 @@ public sealed partial class AppModel : INotifyPropertyChanged, IAsyncDisposable
                     var code = ReadGoogleCode(answer, state);
                     await FinishBrowserAuth(null, true, async () =>
                     {
-                        var token = await browser.GoogleIdToken(
+                        var token = await listener.GoogleIdToken(
                             config, code, verifier, cancellation);
                         var linked = await api.Request<Account>(
                             HttpMethod.Post, "v1/auth/link/google",
