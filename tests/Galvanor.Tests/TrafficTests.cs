@@ -25,6 +25,13 @@ public class TrafficTests
         File.WriteAllText(program, "");
         File.WriteAllText(Path.Combine(apps, "notes.desktop"), $"[Desktop Entry]\nType=Application\nName=Notes\nExec={program} %U\n");
         var model = new AppModel(Stand.Config, store);
+        // Opened before the bundles have arrived, the list follows them in.
+        var bundles = new TrafficBundlesWindow(model, TrafficMode.Only);
+        bundles.Show();
+        await Stand.Until(() => { Dispatch(); return bundles.GetVisualDescendants().OfType<ToggleSwitch>().Any(); });
+        Find<ToggleSwitch>(bundles, t => Avalonia.Automation.AutomationProperties.GetName(t) == "Music").IsChecked = true;
+        Assert.Equal(["social", "video", "ai", "music"], model.TrafficRules.Only.Groups);
+
         var rules = new TrafficRulesWindow(model);
         rules.Show();
         Find<RadioButton>(rules, r => r.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Only…")).IsChecked = true;
@@ -39,12 +46,6 @@ public class TrafficTests
         Assert.Contains(site, rules.GetVisualDescendants());
         Click(Find<Button>(rules, b => b.Content as string == "Add"));
         Assert.Equal(["example.com"], model.TrafficRules.Only.Sites);
-
-        var bundles = new TrafficBundlesWindow(model, TrafficMode.Only);
-        bundles.Show();
-        await Stand.Until(() => { Dispatch(); return bundles.GetVisualDescendants().OfType<ToggleSwitch>().Any(); });
-        Find<ToggleSwitch>(bundles, t => Avalonia.Automation.AutomationProperties.GetName(t) == "Music").IsChecked = true;
-        Assert.Equal(["social", "video", "ai", "music"], model.TrafficRules.Only.Groups);
 
         var picker = new TrafficAppsWindow(model, TrafficMode.Only);
         picker.Show();
