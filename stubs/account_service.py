@@ -12,6 +12,7 @@ import hashlib
 import hmac
 import json
 import os
+import pickle
 import secrets
 import subprocess
 import threading
@@ -78,7 +79,20 @@ class Service:
         self.apple_codes = {}     # code -> {email, challenge, link}
         self.checkouts = {}       # id -> {account, product, port, state, status, created}
         self.portals = {}         # token -> account id
+        # What the service knows outlives a restart, as a real service's database does.
+        self.saved = args.state
+        if os.path.exists(self.saved):
+            with open(self.saved, "rb") as f:
+                self.__dict__.update(pickle.load(f))
         self.update = self.build_update(args)
+
+    KEPT = ("token_secret", "accounts", "access", "refresh", "challenges", "nonces", "google_codes",
+            "apple_states", "apple_codes", "checkouts", "portals")
+
+    def save(self):
+        with open(self.saved + ".new", "wb") as f:
+            pickle.dump({name: getattr(self, name) for name in self.KEPT}, f)
+        os.replace(self.saved + ".new", self.saved)
 
     # -- accounts and sessions --
 
@@ -262,6 +276,8 @@ class Handler(BaseHTTPRequestHandler):
         try:
             with self.service.lock:
                 reply = (self.google if host == GOOGLE else self.api)(method, url.path, body, parse_qs(url.query))
+                if method != "GET" or url.path.startswith("/checkout/"):
+                    self.service.save()
         except Error as error:
             reply = (error.status, {"detail": {"code": error.code}})
         except (KeyError, TypeError, ValueError, AttributeError):
@@ -517,6 +533,7 @@ def main():
     parser.add_argument("--cert", required=True)
     parser.add_argument("--key", required=True)
     parser.add_argument("--outbox", required=True)
+    parser.add_argument("--state", required=True, help="file that keeps accounts and sessions across restarts")
     parser.add_argument("--runtime", default=os.path.join(here, "..", "src", "runtime.json"))
     parser.add_argument("--data", default=os.path.join(here, "data"))
     parser.add_argument("--update-version", default="1.1.0")

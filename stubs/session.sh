@@ -62,7 +62,7 @@ fi
 export GALVANOR_OUTBOX="$run/outbox.txt"
 touch "$GALVANOR_OUTBOX"
 /usr/bin/python3 "$here/account_service.py" --cert "$run/server.pem" --key "$run/server.key" \
-    --outbox "$GALVANOR_OUTBOX" >"$run/account-service.log" 2>&1 &
+    --outbox "$GALVANOR_OUTBOX" --state "$run/account-service.state" >"$run/account-service.log" 2>&1 &
 started+=("$!")
 for _ in $(seq 1 100); do
     if curl -s --cacert "$run/ca.pem" -o /dev/null "https://api.galvanor.test/v1/traffic-groups/version"; then break; fi
@@ -74,4 +74,6 @@ echo "Stand-in services are up. Codes the account service would email go to: $GA
 set +e
 "$@"
 status=$?
+# A copy that an update started again (--after-update) keeps the session until it ends.
+while pgrep -f -- "--after-update" >/dev/null; do sleep 1; done
 exit $status

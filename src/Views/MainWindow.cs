@@ -28,13 +28,13 @@ public sealed class MainWindow : Window
     private readonly CometAnimator comet = new();
     private readonly CredentialAutoFill autoFill = new();
     private readonly DispatcherTimer timer;
-    private readonly Dictionary<string, Control> pages = [];
     private readonly List<Action> fields = [];
     private readonly TextBox password = new() { PasswordChar = '•' };
     private readonly Button signInTab = new() { Content = "Sign in" }, signUpTab = new() { Content = "Create account" };
     private readonly Border connectCard = new();
     private readonly TextBlock connectGlyph = new();
     private readonly ConnectControl connect;
+    private readonly ListBox locations = new() { MaxHeight = 320 };
     private bool quitting, pressed, animating;
 
     public AppModel Model { get; }
@@ -44,7 +44,7 @@ public sealed class MainWindow : Window
         this.config = config;
         Model = new AppModel(config, store);
         DataContext = Model;
-        connect = new ConnectControl(comet);
+        connect = new ConnectControl(comet) { Width = 200, Height = 200 };
         Title = "Galvanor VPN";
         Width = 980;
         Height = 720;
@@ -130,6 +130,8 @@ public sealed class MainWindow : Window
         comet.UpdateTarget(Model.Connected, Model.Working, pressed, false);
         Animate();
         foreach (var field in fields) field();
+        // A rebuilt list drops its selection while the model's stays the same, so it is set again.
+        if (!Equals(locations.SelectedItem, Model.SelectedLocation)) locations.SelectedItem = Model.SelectedLocation;
         if (!Model.ShowAuth) password.Text = "";
     }
 
@@ -372,9 +374,9 @@ public sealed class MainWindow : Window
                      ("Settings", FluentIconSymbol.Settings, SettingsPage()),
                  })
         {
-            pages[name] = page;
-            page.IsVisible = name == "Home";
-            content.Children.Add(Scroll(page));
+            var scroller = Scroll(page);
+            scroller.IsVisible = name == "Home";
+            content.Children.Add(scroller);
             var item = new RadioButton
             {
                 Classes = { "navItem" },
@@ -382,7 +384,7 @@ public sealed class MainWindow : Window
                 Content = Row(FluentIcon.Create(symbol, 20, Paint("AccentBrush"), margin: new(0, 0, 10, 0)), new TextBlock { Text = name }),
             };
             AutomationProperties.SetName(item, name);
-            item.IsCheckedChanged += (_, _) => page.IsVisible = item.IsChecked == true;
+            item.IsCheckedChanged += (_, _) => scroller.IsVisible = item.IsChecked == true;
             navigation.Children.Add(item);
         }
         var grid = new DockPanel();
@@ -424,12 +426,14 @@ public sealed class MainWindow : Window
 
         var skeleton = new StackPanel { Classes = { "pulse" }, Spacing = 8 };
         for (var i = 0; i < 3; i++) skeleton.Children.Add(new Border { Classes = { "locationSkeleton" } });
-        var list = new ListBox { ItemTemplate = new FuncDataTemplate<Location>((location, _) => LocationRow(location)), MaxHeight = 320 };
+        // Templates are also built for a container that was emptied, with no item.
+        var list = locations;
+        list.ItemTemplate = new FuncDataTemplate<Location>((location, _) => location is null ? new Panel() : LocationRow(location));
         AutomationProperties.SetName(list, "Locations");
         Bind(list, ItemsControl.ItemsSourceProperty, "Locations");
         Bind(list, SelectingItemsControl.SelectedItemProperty, "SelectedLocation", BindingMode.TwoWay);
         Bind(list, IsEnabledProperty, "CanPickLocation");
-        var locations = Card(Column(new TextBlock { Text = "Location", Classes = { "title" }, Margin = new(0, 0, 0, 10) },
+        var chooser = Card(Column(new TextBlock { Text = "Location", Classes = { "title" }, Margin = new(0, 0, 0, 10) },
             Shown(skeleton, "ShowLocationSkeleton"), Shown(list, "ShowLocationList")));
 
         var automatic = new ToggleSwitch { Content = "Connect automatically", OnContent = "On", OffContent = "Off" };
@@ -442,7 +446,7 @@ public sealed class MainWindow : Window
         var pending = Text("", "small");
         pending.Text = "Disconnect and connect again to use your new split tunneling settings.";
         var settings = Card(Column(automatic, split.With(b => b.Margin = new(0, 12, 0, 0)), Shown(pending, "TrafficChangesPending")));
-        return Column(connectCard, Shown(summary, "ShowSubscriptionSummary"), locations, settings);
+        return Column(connectCard, Shown(summary, "ShowSubscriptionSummary"), chooser, settings);
     }
 
     private static readonly Dictionary<string, Bitmap?> Flags = [];
@@ -474,12 +478,12 @@ public sealed class MainWindow : Window
             Shown(Act("Manage subscription", () => Model.Run(Model.ManageSubscription), "secondary"), "ManagedByStripe"),
             Shown(Act("Try again", () => Model.Run(Model.LoadAccount), "secondary"), "CanRetryMembership"));
 
-        var plans = new ItemsControl { ItemTemplate = new FuncDataTemplate<StripePlan>((plan, _) => PlanRow(plan)) };
+        var plans = new ItemsControl { ItemTemplate = new FuncDataTemplate<StripePlan>((plan, _) => plan is null ? new Panel() : PlanRow(plan)) };
         Bind(plans, ItemsControl.ItemsSourceProperty, "Plans");
         var offers = Column(Shown(Text("TrialNotice", "body"), "HasTrialNotice"), plans,
             Shown(Column(new TextBlock { Text = "Plans couldn't be loaded.", Classes = { "body" } }, Act("Try again", () => Model.ReloadPlans(), "secondary")), "PlansUnavailable"));
 
-        var devices = new ItemsControl { ItemTemplate = new FuncDataTemplate<Device>((device, _) => DeviceRow(device)) };
+        var devices = new ItemsControl { ItemTemplate = new FuncDataTemplate<Device>((device, _) => device is null ? new Panel() : DeviceRow(device)) };
         Bind(devices, ItemsControl.ItemsSourceProperty, "Devices");
 
         var linkApple = Shown(Act("Link Apple", () => Model.Run(Model.LinkApple), "secondary"), "AppleNotLinked");

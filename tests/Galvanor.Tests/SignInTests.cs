@@ -27,7 +27,10 @@ public class SignInTests
 
         passwordBox.Text = Stand.Password;
         signIn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Stand.Until(() => window.Model.ShowHome && window.Model.Account?.Email == email);
+        await Stand.Until(() => window.Model.ShowHome && window.Model.Account?.Email == email && window.Model.Locations.Count == 4);
+        // The location list is rebuilt on every refresh while its rows are on screen.
+        await window.Model.Refresh();
+        Assert.Equal(4, window.Model.Locations.Count);
         await window.Model.DisposeAsync();
     }
 }
