@@ -492,12 +492,11 @@ public sealed class MainWindow : Window
             Shown(new TextBlock { Text = "Google is linked." }, "GoogleLinked"), linkGoogle);
         methods.Spacing = 6;
 
-        var remove = Act("Delete account", () => { }, "secondary", "danger");
-        var confirm = Column(new TextBlock { Text = "This deletes your Galvanor account and ends a Stripe subscription. It can't be undone.", Classes = { "body" } },
-            Row(Act("Delete my account", () => Model.Run(Model.DeleteAccount), "danger"), Act("Keep my account", () => { }, "link")));
+        StackPanel confirm = null!;
+        var remove = Act("Delete account", () => confirm.IsVisible = true, "secondary", "danger");
+        confirm = Column(new TextBlock { Text = "This deletes your Galvanor account and ends a Stripe subscription. It can't be undone.", Classes = { "body" } },
+            Row(Act("Delete my account", () => Model.Run(Model.DeleteAccount), "danger"), Act("Keep my account", () => confirm.IsVisible = false, "link")));
         confirm.IsVisible = false;
-        remove.Click += (_, _) => confirm.IsVisible = true;
-        ((Button)((StackPanel)confirm.Children[1]).Children[1]).Click += (_, _) => confirm.IsVisible = false;
 
         return Column(
             Shown(Card(membership), "HasMembershipDetails"),
