@@ -35,6 +35,7 @@ public sealed class MainWindow : Window
     private readonly ConnectControl connect;
     private readonly ListBox locations = new() { MaxHeight = 320 };
     private bool quitting, pressed, animating;
+    private (bool Connected, bool Working, bool Pressed)? cometTarget;
 
     public AppModel Model { get; }
 
@@ -124,10 +125,15 @@ public sealed class MainWindow : Window
         signUpTab.Classes.Set("active", Model.IsSignUpTab);
         connectCard.Classes.Set("engaging", Model.Engaging);
         connectCard.Classes.Set("connected", Model.Connected);
-        connectGlyph.Text = FluentIcons.Get(Model.Connected ? FluentIconSymbol.ShieldCheckmark : FluentIconSymbol.Shield, FluentIconStyle.Filled).Text;
-        connectGlyph.Foreground = Model.Connected ? App.CreatePaletteBrush(7) : App.CreatePaletteBrush(4);
-        comet.UpdateTarget(Model.Connected, Model.Working, pressed, false);
-        Animate();
+        // The model notifies every second; the comet is retargeted only when its inputs change.
+        if ((Model.Connected, Model.Working, pressed) != cometTarget)
+        {
+            cometTarget = (Model.Connected, Model.Working, pressed);
+            connectGlyph.Text = FluentIcons.Get(Model.Connected ? FluentIconSymbol.ShieldCheckmark : FluentIconSymbol.Shield, FluentIconStyle.Filled).Text;
+            connectGlyph.Foreground = Model.Connected ? App.CreatePaletteBrush(7) : App.CreatePaletteBrush(4);
+            comet.UpdateTarget(Model.Connected, Model.Working, pressed, false);
+            Animate();
+        }
         foreach (var field in fields) field();
         // A rebuilt list drops its selection while the model's stays the same, so it is set again.
         if (!Equals(locations.SelectedItem, Model.SelectedLocation)) locations.SelectedItem = Model.SelectedLocation;
