@@ -16,6 +16,8 @@ started=()
 cleanup() {
     for pid in "${started[@]}"; do kill "$pid" 2>/dev/null || true; done
     if [ -n "${keyring_pid:-}" ]; then kill "$keyring_pid" 2>/dev/null || true; fi
+    # The next start finds the display and port 443 free again.
+    wait 2>/dev/null || true
 }
 trap cleanup EXIT
 
@@ -55,8 +57,11 @@ started+=("$!")
 
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:97
-    Xvfb "$DISPLAY" -screen 0 1280x900x24 -nolisten tcp >"$run/xvfb.log" 2>&1 &
+    # Xvfb writes its display number to fd 3 once it answers; the command waits for that.
+    rm -f "$run/xvfb.ready"
+    Xvfb "$DISPLAY" -screen 0 1280x900x24 -nolisten tcp -displayfd 3 3>"$run/xvfb.ready" >"$run/xvfb.log" 2>&1 &
     started+=("$!")
+    for _ in $(seq 1 300); do [ -s "$run/xvfb.ready" ] && break; sleep 0.1; done
 fi
 
 export GALVANOR_OUTBOX="$run/outbox.txt"

@@ -69,8 +69,17 @@ public sealed class MainWindow : Window
 
     private async Task Start(bool restoreInternet)
     {
-        if (restoreInternet) await Model.Run(() => Model.RestoreInternet());
+        if (restoreInternet) await Reporting(() => Model.RestoreInternet());
         await Model.Initialize();
+    }
+
+    // Restore and the connect toggle run outside Model.Run, which ignores a call while a connect
+    // keeps Busy (RestoreInternet cancels that connect); their errors show as the model's message.
+    private async Task Reporting(Func<Task> action)
+    {
+        try { await action(); }
+        catch (OperationCanceledException) { }
+        catch (Exception error) { await Model.Report(error); }
     }
 
     // -- What App and Tray call --
@@ -80,10 +89,10 @@ public sealed class MainWindow : Window
         Show();
         if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
         Activate();
-        if (restore) _ = Model.Run(() => Model.RestoreInternet());
+        if (restore) _ = Reporting(() => Model.RestoreInternet());
     }
 
-    public Task TrayToggle() => Model.ToggleTunnel();
+    public Task TrayToggle() => Reporting(Model.ToggleTunnel);
 
     /// <summary>The same as choosing the location in the list.</summary>
     public Task TrayChoose(Location location)
@@ -120,7 +129,11 @@ public sealed class MainWindow : Window
     private void OnModelChanged()
     {
         if (Model.TakeDeviceLimitRefusal())
+        {
+            // A notice cannot be owned by a window hidden in the tray.
+            Surface(false);
             new NoticeWindow(AppModel.DeviceLimitText, AppModel.DeviceLimitTitle).Show(this);
+        }
         signInTab.Classes.Set("active", Model.IsSignInTab);
         signUpTab.Classes.Set("active", Model.IsSignUpTab);
         connectCard.Classes.Set("engaging", Model.Engaging);
@@ -166,6 +179,7 @@ public sealed class MainWindow : Window
         var top = new StackPanel { Margin = new(24, 16, 24, 0) };
         top.Children.Add(UpdateBanner());
         top.Children.Add(Shown(Notice(Text("Message")), "HasMessage"));
+        top.Children.Add(BrowserWait());
         var checkout = new DockPanel();
         var cancel = Act("Cancel checkout", () => Model.CancelCheckout(), "secondary");
         Bind(cancel, IsEnabledProperty, "CanCancelCheckout");
@@ -222,7 +236,7 @@ public sealed class MainWindow : Window
         var column = Column(
             new TextBlock { Text = "Your saved sign-in can't be read", Classes = { "title" } },
             new TextBlock { Text = "Galvanor could not open the sign-in saved on this computer. Reset it to sign in again; your account is not affected.", Classes = { "body" } },
-            Act("Reset saved sign-in", () => Model.ResetSavedSignIn()).With(b => b.Margin = new(0, 16, 0, 0)));
+            Act("Reset saved sign-in", () => Model.Run(Model.ResetSavedSignIn)).With(b => b.Margin = new(0, 16, 0, 0)));
         return new Border { Classes = { "card" }, Child = column, MaxWidth = 520, Margin = new(24), VerticalAlignment = VerticalAlignment.Center };
     }
 
@@ -261,7 +275,8 @@ public sealed class MainWindow : Window
         var code = new TextBox { PlaceholderText = "Six-digit code", MaxLength = 6 };
         AutomationProperties.SetName(code, "Code");
         Bind(code, TextBox.TextProperty, "Code", BindingMode.TwoWay);
-        form.Children.Add(Shown(Column(Label("Code from your email"), Field(code, "CodeError", "HasCodeError")), "HasCode"));
+        form.Children.Add(Shown(Column(Label("Code from your email"), Field(code, "CodeError", "HasCodeError"),
+            Act("Send a new code", () => Model.Run(Model.Resend), "link")), "HasCode"));
 
         AutomationProperties.SetName(password, "Password");
         Bind(password, TextBox.PlaceholderTextProperty, "PasswordHint");
@@ -286,7 +301,6 @@ public sealed class MainWindow : Window
         var apple = Act("Continue with Apple", () => Model.Run(Model.SignInWithApple), "provider", "apple");
         google.HorizontalAlignment = apple.HorizontalAlignment = HorizontalAlignment.Stretch;
         form.Children.Add(Shown(Column(new TextBlock { Text = "or", HorizontalAlignment = HorizontalAlignment.Center, Classes = { "body" } }, google, apple).With(c => ((StackPanel)c).Spacing = 8), "ShowProviders"));
-        form.Children.Add(BrowserWait());
         return form;
     }
 
@@ -348,7 +362,7 @@ public sealed class MainWindow : Window
         await Model.Run(() => Model.Authenticate(entered));
     }
 
-    // Autofill fills email and password in one burst; on the sign-in tab that signs in at once.
+    // Autofill fills email and password in one burst; when signing in, that signs in at once.
     private void WatchAutoFill(TextBox email)
     {
         string lastEmail = "", lastPassword = "";
@@ -359,7 +373,7 @@ public sealed class MainWindow : Window
                 : (lastPassword, password.Text ?? "", email.Text ?? "");
             lastEmail = email.Text ?? "";
             lastPassword = password.Text ?? "";
-            if (autoFill.Record(field, old, value, false, other) && Model.IsSignInTab && !Model.HasCode && Model.CanAct)
+            if (autoFill.Record(field, old, value, false, other) && Model.IsSignInTab && !Model.IsReset && !Model.HasCode && Model.CanAct)
                 _ = Submit();
         }
         email.TextChanged += (_, _) => Changed(CredentialAutoFill.Field.Email);
@@ -409,7 +423,7 @@ public sealed class MainWindow : Window
         connectGlyph.IsHitTestVisible = false;
         Bind(button, IsEnabledProperty, "CanToggleTunnel");
         Bind(button, AutomationProperties.NameProperty, "ControlAutomationName");
-        button.Click += async (_, _) => await Model.ToggleTunnel();
+        button.Click += async (_, _) => await Reporting(Model.ToggleTunnel);
         button.PropertyChanged += (_, e) =>
         {
             if (e.Property != Button.IsPressedProperty) return;
@@ -420,7 +434,7 @@ public sealed class MainWindow : Window
         var toggle = new Button { Margin = new(0, 14, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
         Bind(toggle, ContentControl.ContentProperty, "ConnectLabel");
         Bind(toggle, IsEnabledProperty, "CanToggleTunnel");
-        toggle.Click += async (_, _) => await Model.ToggleTunnel();
+        toggle.Click += async (_, _) => await Reporting(Model.ToggleTunnel);
         state.Children.Add(toggle);
         state.VerticalAlignment = VerticalAlignment.Center;
         state.Margin = new(24, 0, 0, 0);
@@ -486,7 +500,7 @@ public sealed class MainWindow : Window
         var plans = new ItemsControl { ItemTemplate = new FuncDataTemplate<StripePlan>((plan, _) => plan is null ? new Panel() : PlanRow(plan)) };
         Bind(plans, ItemsControl.ItemsSourceProperty, "Plans");
         var offers = Column(Shown(Text("TrialNotice", "body"), "HasTrialNotice"), plans,
-            Shown(Column(new TextBlock { Text = "Plans couldn't be loaded.", Classes = { "body" } }, Act("Try again", () => Model.ReloadPlans(), "secondary")), "PlansUnavailable"));
+            Shown(Column(new TextBlock { Text = "Plans couldn't be loaded.", Classes = { "body" } }, Act("Try again", () => Model.Run(Model.ReloadPlans), "secondary")), "PlansUnavailable"));
 
         var devices = new ItemsControl { ItemTemplate = new FuncDataTemplate<Device>((device, _) => device is null ? new Panel() : DeviceRow(device)) };
         Bind(devices, ItemsControl.ItemsSourceProperty, "Devices");
@@ -501,8 +515,10 @@ public sealed class MainWindow : Window
         StackPanel confirm = null!;
         var remove = Act("Delete account", () => confirm.IsVisible = true, "secondary", "danger");
         confirm = Column(new TextBlock { Text = "This deletes your Galvanor account and ends a Stripe subscription. It can't be undone.", Classes = { "body" } },
-            Row(Act("Delete my account", () => Model.Run(Model.DeleteAccount), "danger"), Act("Keep my account", () => confirm.IsVisible = false, "link")));
+            Row(Act("Delete my account", () => Model.Run(Model.DeleteAccount), "secondary", "danger"), Act("Keep my account", () => confirm.IsVisible = false, "link")));
         confirm.IsVisible = false;
+        // The confirmation goes with the account.
+        fields.Add(() => { if (!Model.ShowHome) confirm.IsVisible = false; });
 
         return Column(
             Shown(Card(membership), "HasMembershipDetails"),
@@ -564,6 +580,8 @@ public sealed class MainWindow : Window
             if (Model.Message == "Your password has been updated.") current.Text = next.Text = confirmation.Text = "";
         }, "secondary");
         change.Margin = new(0, 8, 0, 0);
+        // The typed passwords go with the account.
+        fields.Add(() => { if (!Model.ShowHome) current.Text = next.Text = confirmation.Text = ""; });
         return Column(new TextBlock { Text = "Change password", Classes = { "title" } }, current, currentProblem, next, nextProblem, confirmation, confirmProblem, change)
             .With(c => ((StackPanel)c).Spacing = 6);
     }
@@ -573,7 +591,7 @@ public sealed class MainWindow : Window
         var restore = Card(Column(
             new TextBlock { Text = "Restore internet settings", Classes = { "title" } },
             new TextBlock { Text = "If websites stop loading after Galvanor was closed or disconnected, this removes Galvanor's traffic protection and restores normal internet access.", Classes = { "body" } },
-            Act("Restore internet settings", () => Model.Run(() => Model.RestoreInternet()), "secondary").With(b => b.Margin = new(0, 12, 0, 0))));
+            Act("Restore internet settings", () => Reporting(() => Model.RestoreInternet()), "secondary").With(b => b.Margin = new(0, 12, 0, 0))));
         var check = Act("Check for updates", () => Model.CheckForUpdates(true), "secondary");
         Bind(check, IsEnabledProperty, "CanCheckUpdates");
         var updates = Card(Column(new TextBlock { Text = "Updates", Classes = { "title" } }, Text("UpdateStatusText", "body"), check.With(b => b.Margin = new(0, 12, 0, 0))));

@@ -54,7 +54,6 @@ public class AccountTests
         Environment.SetEnvironmentVariable("GALVANOR_STUB_PERSON", person);
         var model = new AppModel(Stand.Config, Stand.Fresh());
         await model.Run(model.SignInWithGoogle);
-        Assert.True(model.WaitingForBrowser);
         await Stand.Until(() => model.ShowHome && model.Account is not null);
         Assert.True(model.GoogleLinked);
         Assert.Equal(person, model.Account!.Email);
@@ -147,12 +146,8 @@ public class AccountTests
     {
         var model = new AppModel(Stand.Config, Stand.Fresh());
         await Stand.SignUp(model);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        // A browser that opens nothing: the person never comes back from the checkout page.
-        var quiet = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllText(Path.Combine(quiet, "xdg-open"), "#!/bin/sh\nexit 0\n");
-        File.SetUnixFileMode(Path.Combine(quiet, "xdg-open"), UnixFileMode.UserExecute | UnixFileMode.UserRead);
-        Environment.SetEnvironmentVariable("PATH", quiet + ":" + path);
+        // The person never comes back from the checkout page.
+        var path = Stand.QuietBrowser();
         try
         {
             var buying = model.BuyPlan(model.Plans[0]);

@@ -66,6 +66,17 @@ public static class Stand
         return email;
     }
 
+    /// <summary>Puts first on PATH a browser that opens nothing; returns the PATH to put back.</summary>
+    public static string QuietBrowser()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH")!;
+        var quiet = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(quiet, "xdg-open"), "#!/bin/sh\nexit 0\n");
+        File.SetUnixFileMode(Path.Combine(quiet, "xdg-open"), UnixFileMode.UserExecute | UnixFileMode.UserRead);
+        Environment.SetEnvironmentVariable("PATH", quiet + ":" + path);
+        return path;
+    }
+
     /// <summary>A test's own call to the billing stand-in: pays the account's open checkout.</summary>
     public static async Task Pay(string email) =>
         (await Http.PostAsync("https://api.galvanor.test/stand-in/pay", Json(new { email }))).EnsureSuccessStatusCode();

@@ -68,7 +68,9 @@ public class TunnelTests
         await model.PollAccount(force: true);
         await model.ToggleTunnel();
         await Stand.Until(() => model.Connected);
-        using (var kill = Process.Start("pkill", ["-KILL", "-f", "galvanor-tunnel"])) await kill.WaitForExitAsync();
+        // Only the engine beside this test's build ends, not one that another program started.
+        var engine = Path.Combine(AppContext.BaseDirectory, "galvanor-tunnel");
+        using (var kill = Process.Start("pkill", ["-KILL", "-f", engine])) await kill.WaitForExitAsync();
         await Stand.Until(() => model.Blocked);
         Assert.Equal("Internet blocked", model.Status);
         Assert.True(File.Exists(Marker));
