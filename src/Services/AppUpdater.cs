@@ -381,6 +381,10 @@ public sealed class AppUpdater : IDisposable
         {
             using var proc = Process.Start(psi)
                 ?? throw new UpdateException("install", "launch_failed", "Could not start the update helper.");
+            // Both pipes are drained and their text dropped, so a helper that prints more than a
+            // pipe holds does not block on its writes.
+            proc.BeginOutputReadLine();
+            proc.BeginErrorReadLine();
             // The wait is bounded to five minutes on top of the caller's cancellation.
             await proc.WaitForExitAsync(cancellation).WaitAsync(TimeSpan.FromMinutes(5), cancellation);
             // Exit codes 126 and 127 are reported as a declined elevation, not as an install

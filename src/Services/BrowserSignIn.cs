@@ -153,8 +153,11 @@ public sealed class BrowserSignIn : IDisposable
                 // back rather than promising progress.
                 var refused = query is { } returned && returned.TryGetValue("error", out error!)
                               && error is "access_denied" or "cancelled";
-                // Every connection is answered, including ones that are not the callback.
-                await Respond(stream, query != null, refused, deadline.Token);
+                // Every connection is answered, including ones that are not the callback. A
+                // callback whose page can't be written still ends the wait.
+                try { await Respond(stream, query != null, refused, deadline.Token); }
+                catch (Exception oops) when (query != null && oops is IOException or SocketException
+                                             or OperationCanceledException && !cancellation.IsCancellationRequested) { }
                 if (query != null)
                 {
                     // Stopped after the first callback, so nothing more is accepted on this port.

@@ -84,10 +84,12 @@ public static class DeviceInfo
             var vendor = Clean(Read("sys_vendor"));
             var product = Clean(Read("product_name"));
             // Vendor "Bosgame" with product "M5" gives "Bosgame M5"; a product already starting
-            // with the vendor is kept as is. An empty product gives "Linux PC".
+            // with the vendor is kept as is. An empty product gives the vendor alone, and "Linux
+            // PC" when that is empty too.
             if (product.Length > 0)
                 return Clean(vendor.Length > 0 && !product.StartsWith(vendor, StringComparison.OrdinalIgnoreCase)
                     ? vendor + " " + product : product);
+            if (vendor.Length > 0) return vendor;
         }
         catch { }
         return "Linux PC";

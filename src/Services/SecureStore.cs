@@ -68,10 +68,12 @@ public sealed class SecureStore
                 // catch and sets CannotRead.
                 aes.Decrypt(blob.AsSpan(0, nonceSize), blob.AsSpan(nonceSize + tagSize),
                     blob.AsSpan(nonceSize, tagSize), plain);
-                state = JsonSerializer.Deserialize<SavedState>(plain, Wire.Json) ?? throw new InvalidDataException();
-                // Fresh always sets a Guid, so a state without one is rejected.
-                if (!Guid.TryParse(state.InstallationId, out _)) // a file we did not write
+                var read = JsonSerializer.Deserialize<SavedState>(plain, Wire.Json) ?? throw new InvalidDataException();
+                // Fresh always sets a Guid, so a state without one is rejected and the state stays
+                // empty.
+                if (!Guid.TryParse(read.InstallationId, out _)) // a file we did not write
                     throw new InvalidDataException();
+                state = read;
             }
             finally
             {
@@ -291,10 +293,11 @@ internal static class Keyring
         var purpose = nint.Zero;
         var key = nint.Zero;
         var attributes = nint.Zero;
+        var glib = nint.Zero;
         try
         {
             // GLib is loaded only to resolve the g_str_hash and g_str_equal function pointers.
-            var glib = NativeLibrary.Load(GLib);
+            glib = NativeLibrary.Load(GLib);
             // Size of SecretSchema on a 64-bit build.
             schema = Marshal.AllocHGlobal(592);
             for (var i = 0; i < 592; i++)
@@ -329,6 +332,9 @@ internal static class Keyring
             Marshal.FreeCoTaskMem(name);
             Marshal.FreeCoTaskMem(purpose);
             Marshal.FreeCoTaskMem(key);
+            // The table is gone, so GLib's load is released with it.
+            if (glib != nint.Zero)
+                NativeLibrary.Free(glib);
         }
     }
 }

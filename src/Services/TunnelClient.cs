@@ -127,9 +127,11 @@ public sealed class TunnelClient : IAsyncDisposable
                 readerTask = ReadEvents(helper.StandardOutput.BaseStream, lifetime.Token);
                 heartbeatTask = Heartbeat(lifetime.Token);
                 var exited = helper.WaitForExitAsync(opening.Token);
-                // The helper must send one event before it exits; if it exits first, the pkexec
-                // exit code tells a declined prompt from a failed start.
-                if (await Task.WhenAny((Task)hello.Task, exited) == exited)
+                // The helper must send one event before it exits; if it exits first, or its output
+                // ends and it exits within 3 seconds, the pkexec exit code tells a declined prompt
+                // from a failed start.
+                if (await Task.WhenAny((Task)hello.Task, exited) == exited
+                    || hello.Task.IsFaulted && await Task.WhenAny(exited, Task.Delay(TimeSpan.FromSeconds(3), opening.Token)) == exited)
                 {
                     await exited;
                     if (Declined(helper.ExitCode)) throw new ServiceException("elevation_declined", "Administrator permission was declined. Choose Connect to try again.");
@@ -139,6 +141,8 @@ public sealed class TunnelClient : IAsyncDisposable
                 await hello.Task;
             }
             catch (System.ComponentModel.Win32Exception) { await StopTransport(); throw Failure("helper_unavailable"); }
+            // The 60-second cap is a failed start, not the caller cancelling.
+            catch (OperationCanceledException) when (!cancellation.IsCancellationRequested) { await StopTransport(); throw Failure("helper_unavailable"); }
             catch { await StopTransport(); throw; }
         }
         finally { lifecycle.Release(); }

@@ -72,6 +72,17 @@ public sealed class TrafficAppsWindow : Window
         body.Children.Add(new ScrollViewer { Content = list, Padding = new Thickness(24, 0, 24, 24) });
         Content = body;
 
+        // The connection can finish or start while this window is open; the fields and the list
+        // follow whether the rules can change.
+        var editable = model.CanChangeTrafficRules;
+        void OnModelChanged(object? _, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (model.CanChangeTrafficRules == editable) return;
+            editable = model.CanChangeTrafficRules;
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => { input.IsEnabled = add.IsEnabled = editable; RenderList(); });
+        }
+        model.PropertyChanged += OnModelChanged;
+        Closed += (_, _) => model.PropertyChanged -= OnModelChanged;
         Opened += async (_, _) =>
         {
             try { apps = await InstalledApps.Load(); }

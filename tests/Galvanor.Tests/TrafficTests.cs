@@ -25,11 +25,19 @@ public class TrafficTests
         File.WriteAllText(program, "");
         File.WriteAllText(Path.Combine(apps, "notes.desktop"), $"[Desktop Entry]\nType=Application\nName=Notes\nExec={program} %U\n");
         var model = new AppModel(Stand.Config, store);
-        // Opened before the bundles have arrived, the list follows them in.
+        // Opened before the bundles have arrived and while rules can't change (as while
+        // connecting), the list follows the bundles in and turns editable when they can.
+        var busy = Busy(model, out var done);
         var bundles = new TrafficBundlesWindow(model, TrafficMode.Only);
         bundles.Show();
         await Stand.Until(() => { Dispatch(); return bundles.GetVisualDescendants().OfType<ToggleSwitch>().Any(); });
-        Find<ToggleSwitch>(bundles, t => Avalonia.Automation.AutomationProperties.GetName(t) == "Music").IsChecked = true;
+        Assert.False(Find<ToggleSwitch>(bundles, t => true).IsEnabled);
+        done.SetResult();
+        await busy;
+        Dispatch();
+        var music = Find<ToggleSwitch>(bundles, t => Avalonia.Automation.AutomationProperties.GetName(t) == "Music");
+        Assert.True(music.IsEnabled);
+        music.IsChecked = true;
         Assert.Equal(["social", "video", "ai", "music"], model.TrafficRules.Only.Groups);
 
         var rules = new TrafficRulesWindow(model);
@@ -39,6 +47,10 @@ public class TrafficTests
 
         await Stand.Until(() => model.TrafficCatalog is not null && !model.LoadingTrafficCatalog);
         Dispatch();
+        // A bundle removed on the rules page is switched off in the open bundles list too.
+        Click(Find<Button>(rules, b => Avalonia.Automation.AutomationProperties.GetName(b) == "Remove Music"));
+        Dispatch();
+        Assert.False(Find<ToggleSwitch>(bundles, t => Avalonia.Automation.AutomationProperties.GetName(t) == "Music").IsChecked);
         var site = Find<TextBox>(rules, t => t.PlaceholderText == "Paste a link or type a site");
         site.Text = "https://www.Example.com/page";
         model.Tick();
@@ -47,10 +59,16 @@ public class TrafficTests
         Click(Find<Button>(rules, b => b.Content as string == "Add"));
         Assert.Equal(["example.com"], model.TrafficRules.Only.Sites);
 
+        busy = Busy(model, out done);
         var picker = new TrafficAppsWindow(model, TrafficMode.Only);
         picker.Show();
         await Stand.Until(() => { Dispatch(); return picker.GetVisualDescendants().OfType<ToggleSwitch>().Any(); });
-        Find<ToggleSwitch>(picker, t => Avalonia.Automation.AutomationProperties.GetName(t) == "Notes").IsChecked = true;
+        done.SetResult();
+        await busy;
+        Dispatch();
+        var notes = Find<ToggleSwitch>(picker, t => Avalonia.Automation.AutomationProperties.GetName(t) == "Notes");
+        Assert.True(notes.IsEnabled && Find<Button>(picker, b => b.Content as string == "Add").IsEnabled);
+        notes.IsChecked = true;
         Find<TextBox>(picker, t => t.PlaceholderText?.StartsWith("Type a program") == true).Text = "my/tool";
         Click(Find<Button>(picker, b => b.Content as string == "Add"));
         Assert.Contains(picker.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Type the program's file name, without a folder.");
@@ -58,8 +76,15 @@ public class TrafficTests
         Click(Find<Button>(picker, b => b.Content as string == "Add"));
         Assert.Equal(["gnotes"], model.TrafficRules.Only.Apps);
         Assert.Equal(["curl"], model.TrafficRules.Only.Programs);
-        Assert.Equal("VPN only for: Social networks, Video +4", model.TrafficSummary);
+        Assert.Equal("VPN only for: Social networks, Video +3", model.TrafficSummary);
         Assert.Equal(["gnotes", "curl"], model.TrafficRules.BuildRequest(model.TrafficCatalog)!.Apps);
+    }
+
+    /// <summary>Keeps the model busy, so rules can't change, until done is set.</summary>
+    private static Task Busy(AppModel model, out TaskCompletionSource done)
+    {
+        var gate = done = new TaskCompletionSource();
+        return model.Run(() => gate.Task);
     }
 
     private static void Dispatch() => Avalonia.Threading.Dispatcher.UIThread.RunJobs();

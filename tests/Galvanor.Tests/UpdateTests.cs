@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text;
 using Avalonia.Headless.XUnit;
 using Galvanor.Models;
 
@@ -19,7 +21,22 @@ public class UpdateTests
 
         var launched = false;
         model.UpdateInstallerLaunched += () => launched = true;
-        await model.InstallAvailableUpdate();
+        // The helper prints what it does, as a package manager does, more than a pipe holds.
+        var helper = Path.Combine(AppContext.BaseDirectory, "galvanor-update");
+        var manifest = Path.Combine(AppContext.BaseDirectory, "native-manifest.json");
+        var (script, hashes) = (File.ReadAllText(helper), File.ReadAllText(manifest));
+        try
+        {
+            File.WriteAllText(helper, script.Replace("args = parser.parse_args()\n",
+                "args = parser.parse_args()\nprint('Unpacking galvanor-vpn ...\\n' * 20000, flush=True)\n"));
+            File.WriteAllText(manifest, hashes.Replace(Hash(script), Hash(File.ReadAllText(helper))));
+            await model.InstallAvailableUpdate();
+        }
+        finally
+        {
+            File.WriteAllText(helper, script);
+            File.WriteAllText(manifest, hashes);
+        }
         Assert.True(launched, model.Message);
         // The new copy waits for this one to end; it is ended here instead.
         var relaunch = Process.GetProcessesByName("Galvanor").FirstOrDefault(p =>
@@ -27,4 +44,6 @@ public class UpdateTests
         Assert.NotNull(relaunch);
         relaunch.Kill();
     }
+
+    private static string Hash(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 }
