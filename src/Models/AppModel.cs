@@ -1016,13 +1016,13 @@ public sealed partial class AppModel : INotifyPropertyChanged, IAsyncDisposable
             switch (CredentialRules.FieldFor(error.Code, HasCode))
             {
                 case "email":
-                    EmailError = invalid ? "Enter a valid email address, like name@example.com." : error.Message;
+                    EmailError = invalid ? CredentialRules.InvalidEmail : error.Message;
                     break;
                 case "password":
                     PasswordError = error.Message;
                     break;
                 case "code":
-                    CodeError = invalid ? "Enter the 6-digit code from your email." : error.Message;
+                    CodeError = invalid ? CredentialRules.InvalidCode : error.Message;
                     break;
                 default: throw;
             }

@@ -209,7 +209,7 @@ public sealed class ApiClient : IDisposable
                 if (read == 0) break;
                 // Checked before writing: a body of exactly 65,536 bytes is accepted, one byte
                 // more throws.
-                if (buffer.Length + read > 64 * 1024) throw new ServiceException("invalid_response");
+                if (buffer.Length + read > Subscription.MaxBytes) throw new ServiceException("invalid_response");
                 buffer.Write(chunk, 0, read);
             }
             return Subscription.Parse(buffer.ToArray(),

@@ -294,9 +294,9 @@ public sealed class TrafficBundlesWindow : Window
             var selection = settings[mode];
             // The cap applies only to turning a bundle on, so with 100 already on the switch is
             // refused and snaps back. Turning a bundle off is always let through to the save.
-            if (on && selection.Groups.Length >= 100)
+            if (on && selection.Groups.Length >= TrafficSettings.MaximumGroups)
             {
-                Show($"You can turn on up to {100} bundles.");
+                Show($"You can turn on up to {TrafficSettings.MaximumGroups} bundles.");
                 return false;
             }
             // Duplicates collapse here, so turning on an id that is already on saves no second

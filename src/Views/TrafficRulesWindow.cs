@@ -492,8 +492,8 @@ public sealed class TrafficRulesWindow : Window
             ? "That doesn't look like a site address."
             : selection.Sites.Any(s => TrafficSite.Ascii(s) == TrafficSite.Ascii(host))
                 ? $"{host} is already in your list."
-                : selection.Sites.Length >= 200
-                    ? "You can add up to 200 sites."
+                : selection.Sites.Length >= TrafficSettings.MaximumSites
+                    ? $"You can add up to {TrafficSettings.MaximumSites} sites."
                     : "";
 
         if (siteError.Length > 0)
