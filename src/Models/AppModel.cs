@@ -1039,8 +1039,7 @@ public sealed partial class AppModel : INotifyPropertyChanged, IAsyncDisposable
             // present, sets the new password.
             if (challenge is null)
             {
-                var answer = await api.Request<Challenge>(HttpMethod.Post, "v1/auth/password-reset/request", new { email = normalized }, false);
-                challenge = answer;
+                challenge = await api.Request<Challenge>(HttpMethod.Post, "v1/auth/password-reset/request", new { email = normalized }, false);
             }
             else
             {
@@ -1573,11 +1572,11 @@ public sealed partial class AppModel : INotifyPropertyChanged, IAsyncDisposable
     }
     public async Task Resend()
     {
-        var answer = await api.Request<Challenge>(
+        challenge = await api.Request<Challenge>(
             HttpMethod.Post,
             IsReset ? "v1/auth/password-reset/request" : "v1/auth/request-code",
             new { email = Email.Trim() }, false);
-        challenge = answer; Code = ""; Message = "A new code was requested. Check your inbox and spam folder."; Notify();
+        Code = ""; Message = "A new code was requested. Check your inbox and spam folder."; Notify();
     }
 
     public async Task Refresh(CancellationToken cancellation = default)

@@ -17,7 +17,7 @@ namespace Galvanor.Models
         public const double ShockwaveDuration = 0.52;
         public const double IntroDuration = 0.42;
         public const double ExitDuration = 0.28;
-        private const double CycleRate = 3.4 / 1.0; // rad per second
+        private const double CycleRate = 3.4; // rad per second
 
         private const double PhaseOffset = -0.8;
         private const double BaseVelocity = 2.6;

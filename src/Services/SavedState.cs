@@ -18,7 +18,7 @@ public sealed record SavedState {
     public string? LocationId { get; init; }
     public int AccountConsent { get; init; }
     public int TrafficConsent { get; init; }
-    public Galvanor.Models.TrafficSettings TrafficRules { get; init; }
+    public TrafficSettings TrafficRules { get; init; }
     public bool ConnectAutomatically { get; init; }
     public Account? Account { get; init; }
     public Device[]? Devices { get; init; }

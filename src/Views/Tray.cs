@@ -59,8 +59,8 @@ public sealed class Tray : IDisposable
         var list = home ? string.Join('\n', model.Locations.Select(l => $"{l.Id}\t{l.Name}\t{l.CountryCode}")) : "";
         // Holds every value the menu depends on, so a property change that alters none of them
         // leaves the menu untouched.
-        var signature = string.Join('\n', state, model.ConnectLabel, (object)model.CanToggleTunnel, (object)model.CanSwitchLocation, (object)model.Connected,
-            (object?)model.SelectedLocation?.Id, (object)model.CanUseApp, list);
+        var signature = string.Join('\n', state, model.ConnectLabel, model.CanToggleTunnel, model.CanSwitchLocation, model.Connected,
+            model.SelectedLocation?.Id, model.CanUseApp, list);
         if (signature == shown) return;
         shown = signature;
 
