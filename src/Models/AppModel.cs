@@ -1763,8 +1763,8 @@ public sealed partial class AppModel : INotifyPropertyChanged, IAsyncDisposable
             {
                 ForgetUninstalledApps(await InstalledApps.Files());
             }
-            catch (Exception app) when (
-                app is not OperationCanceledException)
+            catch (Exception error) when (
+                error is not OperationCanceledException)
             {
                 // Split tunneling simply stays as it is.
             }

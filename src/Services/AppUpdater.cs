@@ -188,7 +188,7 @@ public sealed class AppUpdater : IDisposable
             throw new UpdateException("verify", "missing_artifact", "No matching Linux package was found for this computer.");
 
         var path = art.TryGetProperty("path", out var pathElem) ? pathElem.GetString() ?? "" : "";
-        var sha256 = art.TryGetProperty("sha256", out var handElem) ? handElem.GetString() ?? "" : "";
+        var sha256 = art.TryGetProperty("sha256", out var shaElem) ? shaElem.GetString() ?? "" : "";
         var format = art.TryGetProperty("format", out var formatElem) ? formatElem.GetString() ?? "" : "";
         var arch = art.TryGetProperty("arch", out var archElem) ? archElem.GetString()
             ?? (architecture == Architecture.Arm64 ? "arm64" : "x64") : "";

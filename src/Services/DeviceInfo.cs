@@ -109,11 +109,11 @@ public static class DeviceInfo
     private static string Clean(string value)
     {
         var sb = new StringBuilder();
-        foreach (var t in value ?? "")
+        foreach (var c in value ?? "")
         {
-            if (t < ' ' || t > '~') continue;
-            if (t == ' ' && (sb.Length == 0 || sb[^1] == ' ')) continue;
-            sb.Append(t);
+            if (c < ' ' || c > '~') continue;
+            if (c == ' ' && (sb.Length == 0 || sb[^1] == ' ')) continue;
+            sb.Append(c);
         }
         var result = sb.ToString().Trim();
         if (result.Length > 64) result = result[..64].TrimEnd();

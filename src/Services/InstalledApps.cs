@@ -17,7 +17,7 @@ public static class InstalledApps
     ///     Helpers and things nobody opens by hand. Routing loader is worse than pointless - everything it starts inherits
     ///     it.
     /// </remarks>
-    private static readonly HashSet<string> Shared = new(StringComparer.Ordinal)
+    private static readonly HashSet<string> Runtimes = new(StringComparer.Ordinal)
         { "sh", "bash", "dash", "zsh", "env", "flatpak", "snap", "java", "node", "perl", "ruby", "wine", "wine64", "mono", "dotnet", "xdg-open", "gtk-launch", "gio", "pkexec", "sudo", "su" };
 
     /// <summary>Everything there is to offer, with its name and icon.</summary>
@@ -52,7 +52,7 @@ public static class InstalledApps
             .Where(Directory.Exists)
             .Distinct();
         // This process's own file and galvanor-tunnel are never offered.
-        var helper = Path.GetFileName(Environment.ProcessPath);
+        var own = Path.GetFileName(Environment.ProcessPath);
         var found = new List<InstalledApp>();
         // One entry per program file. When two entries start the same program, the first one read
         // is kept.
@@ -74,7 +74,7 @@ public static class InstalledApps
                     var described = Describe(entry);
                     if (described == null) continue;
                     var (file, name, icon) = described.Value;
-                    if (file == helper || file == "galvanor-tunnel" || !files.Add(file)) continue;
+                    if (file == own || file == "galvanor-tunnel" || !files.Add(file)) continue;
                     found.Add(new InstalledApp(file, name, icons ? Picture(icon) : null));
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { }
@@ -115,7 +115,7 @@ public static class InstalledApps
         // Interpreters and runtimes are refused, including any name beginning with python or
         // electron, such as python3.
         if (file == null || !TrafficSettings.IsProgram(file)
-                         || Shared.Contains(file) || file.StartsWith("python", StringComparison.Ordinal)
+                         || Runtimes.Contains(file) || file.StartsWith("python", StringComparison.Ordinal)
                          || file.StartsWith("electron", StringComparison.Ordinal)) return null;
         return (file, name, fields.GetValueOrDefault("Icon"));
     }
@@ -132,10 +132,10 @@ public static class InstalledApps
         if (Path.GetFileName(command) == "flatpak")
         {
             // `flatpak run` starts the application's own command, not the helper that merely launches it.
-            var command_ = words.Skip(at).FirstOrDefault(word => word.StartsWith("--command=", StringComparison.Ordinal));
+            var option = words.Skip(at).FirstOrDefault(word => word.StartsWith("--command=", StringComparison.Ordinal));
             // "--command=" is 10 characters. "flatpak run --command=gimp org.gimp.GIMP" gives
             // "gimp"; without --command the entry is dropped.
-            return command_ == null ? null : Path.GetFileName(command_[10..]);
+            return option == null ? null : Path.GetFileName(option[10..]);
         }
         // snap launches every snap through one constant helper - the name below that path is the program.
         if (command.StartsWith("/snap/bin/", StringComparison.Ordinal)
@@ -166,14 +166,14 @@ public static class InstalledApps
         // gives ["/opt/My App/app", "%U"].
         for (var i = 0; i < exec.Length; i++)
         {
-            var t = exec[i];
-            if (t == '\\' && i + 1 < exec.Length) current.Append(exec[++i]);
-            else if (t == '"') quoted = !quoted;
-            else if (t == ' ' && !quoted)
+            var c = exec[i];
+            if (c == '\\' && i + 1 < exec.Length) current.Append(exec[++i]);
+            else if (c == '"') quoted = !quoted;
+            else if (c == ' ' && !quoted)
             {
                 if (current.Length > 0) { words.Add(current.ToString()); current.Clear(); }
             }
-            else current.Append(t);
+            else current.Append(c);
         }
         if (current.Length > 0) words.Add(current.ToString());
         return words;

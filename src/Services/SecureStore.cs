@@ -20,8 +20,8 @@ public sealed class SecureStore
     /// A larger file is treated as unreadable instead of being loaded.
     /// </summary>
     private const int MaxFile = 1024 * 1024;
-    private const int nonceSize = 12;
-    private const int tagSize = 16;
+    private const int NonceSize = 12;
+    private const int TagSize = 16;
 
     private readonly object sync = new();
     private readonly string file = Path.Combine(DataHome(), "galvanor-vpn", "account.dat");
@@ -56,18 +56,18 @@ public sealed class SecureStore
             }
             var blob = File.ReadAllBytes(file);
             // 28 bytes is the smallest valid file: nonce and tag with an empty ciphertext.
-            if (blob.Length > MaxFile || blob.Length < nonceSize + tagSize)
+            if (blob.Length > MaxFile || blob.Length < NonceSize + TagSize)
                 throw new InvalidDataException();
             // The layout is nonce (12) | tag (16) | ciphertext, so a 128-byte file holds 100 bytes
             // of JSON.
-            var plain = new byte[blob.Length - nonceSize - tagSize];
+            var plain = new byte[blob.Length - NonceSize - TagSize];
             try
             {
-                using var aes = new AesGcm(key, tagSize);
+                using var aes = new AesGcm(key, TagSize);
                 // A wrong key or an altered file fails the tag check here, which reaches the outer
                 // catch and sets CannotRead.
-                aes.Decrypt(blob.AsSpan(0, nonceSize), blob.AsSpan(nonceSize + tagSize),
-                    blob.AsSpan(nonceSize, tagSize), plain);
+                aes.Decrypt(blob.AsSpan(0, NonceSize), blob.AsSpan(NonceSize + TagSize),
+                    blob.AsSpan(NonceSize, TagSize), plain);
                 var read = JsonSerializer.Deserialize<SavedState>(plain, Wire.Json) ?? throw new InvalidDataException();
                 // Fresh always sets a Guid, so a state without one is rejected and the state stays
                 // empty.
@@ -120,16 +120,16 @@ public sealed class SecureStore
             }
             var data = JsonSerializer.SerializeToUtf8Bytes(next, Wire.Json);
             // This uses the same layout as the read path: data plus 28 bytes.
-            var blob = new byte[data.Length + nonceSize + tagSize];
+            var blob = new byte[data.Length + NonceSize + TagSize];
             string temporary;
             try
             {
                 // GCM must never see a nonce twice under one key, so every write draws a new
                 // random one.
-                RandomNumberGenerator.Fill(blob.AsSpan(0, nonceSize));
-                using var aes = new AesGcm(key, tagSize);
-                aes.Encrypt(blob.AsSpan(0, nonceSize), data, blob.AsSpan(nonceSize + tagSize),
-                    blob.AsSpan(nonceSize, tagSize));
+                RandomNumberGenerator.Fill(blob.AsSpan(0, NonceSize));
+                using var aes = new AesGcm(key, TagSize);
+                aes.Encrypt(blob.AsSpan(0, NonceSize), data, blob.AsSpan(NonceSize + TagSize),
+                    blob.AsSpan(NonceSize, TagSize));
             }
             finally
             {

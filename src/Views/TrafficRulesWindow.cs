@@ -186,9 +186,9 @@ public sealed class TrafficRulesWindow : Window
             Add(apps);
             Add(Apps(settings, mode, selection, editable));
 
-            var packages = Header("Bundles");
-            packages.Margin = new(0, 20, 0, 8);
-            Add(packages);
+            var bundles = Header("Bundles");
+            bundles.Margin = new(0, 20, 0, 8);
+            Add(bundles);
             Add(Bundles(settings, mode, selection, editable));
 
             // In Only mode an empty selection sends nothing through the VPN, so this is flagged in
@@ -585,8 +585,8 @@ public sealed class TrafficRulesWindow : Window
         // A rejection is only useful next to the field that produced it.
         if (siteError.Length > 0)
         {
-            var errorRow = FluentIcon.ErrorRow(Paint("ErrorBrush"), out var bookError, new(2, 6, 0, 4));
-            bookError.Text = siteError;
+            var errorRow = FluentIcon.ErrorRow(Paint("ErrorBrush"), out var siteErrorText, new(2, 6, 0, 4));
+            siteErrorText.Text = siteError;
             errorRow.IsVisible = true;
             column.Children.Add(errorRow);
         }
