@@ -67,13 +67,14 @@ public sealed class TrafficBundlesWindow : Window
         body.Children.Add(new ScrollViewer { Content = list, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, Padding = new Thickness(24, 0, 24, 24) });
         Content = body;
 
-        var shown = (model.TrafficCatalog, model.LoadingTrafficCatalog, model.TrafficCatalogError, model.CanChangeTrafficRules, string.Join(",", PickedIds()));
+        var watched = () => (model.TrafficCatalog, model.LoadingTrafficCatalog, model.TrafficCatalogError, model.CanChangeTrafficRules, string.Join(",", PickedIds()));
+        var shown = watched();
         void OnModelChanged(object? _, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // A null or empty property name means every property may have changed; it re-renders
             // only when the catalog, its loading state, its error, the editability or this mode's
             // bundles did. Post runs the render on the UI thread, whichever thread raised the event.
-            var now = (model.TrafficCatalog, model.LoadingTrafficCatalog, model.TrafficCatalogError, model.CanChangeTrafficRules, string.Join(",", PickedIds()));
+            var now = watched();
             if (e.PropertyName is null or "" or "TrafficCatalog" or "LoadingTrafficCatalog" or "TrafficCatalogError" && now != shown)
             {
                 shown = now;

@@ -47,14 +47,15 @@ public sealed class TrafficRulesWindow : Window
 
         // The bundle catalog and the connection state can change while this page is open, and the page
         // reads both. Render on exactly those changes.
-        var shown = (model.TrafficCatalog, model.LoadingTrafficCatalog, model.CanChangeTrafficRules);
+        var watched = () => (model.TrafficCatalog, model.LoadingTrafficCatalog, model.CanChangeTrafficRules);
+        var shown = watched();
         PropertyChangedEventHandler onModelChanged = (_, e) =>
         {
             // A null or empty property name means every property may have changed, so it
             // re-renders too, but only when one of those three did: the model's every-second
             // tick leaves the site field as it is. Post defers the render to the UI thread, so
             // the model may raise this from any thread.
-            var now = (model.TrafficCatalog, model.LoadingTrafficCatalog, model.CanChangeTrafficRules);
+            var now = watched();
             if (e.PropertyName is null or "" or nameof(AppModel.TrafficCatalog)
                 or nameof(AppModel.LoadingTrafficCatalog) or nameof(AppModel.CanChangeTrafficRules) && now != shown)
             {
